@@ -18,6 +18,8 @@ using global::Orleans.Configuration;
 using DotNetty.IQueue;
 using Core.DataAccess.Model;
 using Local.Implement;
+using Microsoft.Extensions.Logging;
+using global::Orleans.Runtime;
 
 namespace SocketService
 {
@@ -130,7 +132,7 @@ namespace SocketService
         private void INIStorgeProviders(IServiceCollection services)
         {
             var itypes = AppDomain.CurrentDomain.GetAssemblies()
-               .SelectMany(a => a.GetTypes().Where(t => t.GetInterfaces().Contains(typeof(IGrainStorageProvider))))
+               .SelectMany(a => a.GetExportedTypes().Where(t => t.GetInterfaces().Contains(typeof(IGrainStorageProvider))))
                .ToArray();
             // This temporary provider only sees the registrations made so far. Arguments it cannot
             // resolve are passed as null.
@@ -174,7 +176,7 @@ namespace SocketService
         private void INIIServices(IServiceCollection services)
         {
             var itypes = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => a.GetTypes().Where(t => t.GetInterfaces().Contains(typeof(IDIRegister))))
+                .SelectMany(a => a.GetExportedTypes().Where(t => t.GetInterfaces().Contains(typeof(IDIRegister))))
                 .ToArray();
             foreach (var item in itypes)
             {

@@ -193,6 +193,7 @@ namespace SocketService
             services.AddSingleton<InstallPackageTimerJob>();
             services.AddSingleton<RegConsumer>();
             services.AddSingleton<NodePackageHelper>();
+            services.AddNodeServices();
             try
             {
                 // Constructing NodePackageHelper also schedules the retry job and starts the queue

@@ -6,6 +6,7 @@ using Orleans.Concurrency;
 using Orleans.Runtime;
 using Quartz;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -86,9 +87,7 @@ namespace Silo.SocketService
                                 installPackage.InstallSuccess(item.id);
                             }
                             else {
-                                // Add throws if the id is already queued. This callback runs
-                                // asynchronously, and the dictionary is not synchronized.
-                                ReInstallNodeCommandList.Add(item.id, command);
+                                ReInstallNodeCommandList[item.id] = command;
                                 installPackage.InstallError(item.id);
                             }
                         });
@@ -119,7 +118,7 @@ namespace Silo.SocketService
             return dirinfo.GetDirectories().Select(a => a.Name).ToList();
         }
 
-        public static Dictionary<int, string> ReInstallNodeCommandList = new Dictionary<int, string>();
+        public static ConcurrentDictionary<int, string> ReInstallNodeCommandList = new ConcurrentDictionary<int, string>();
     }
 
     /// <summary>
@@ -139,7 +138,7 @@ namespace Silo.SocketService
                 {
                     if (isSuccess)
                     {
-                        NodePackageHelper.ReInstallNodeCommandList.Remove(item.Key);
+                        NodePackageHelper.ReInstallNodeCommandList.TryRemove(item.Key, out _);
                         installPackage.InstallSuccess(item.Key);
                     }
                     else

@@ -46,7 +46,7 @@ namespace Silo.SocketService
                     }
                     else
                     {
-                        NodePackageHelper.ReInstallNodeCommandList.Add(message.Key.ToInt(), message.Value);
+                        NodePackageHelper.ReInstallNodeCommandList[message.Key.ToInt()] = message.Value;
                         installPackage.InstallError(message.Key.ToInt());
                     }
                 });

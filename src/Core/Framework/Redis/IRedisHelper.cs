@@ -1,0 +1,7 @@
+namespace Core.Framework.Redis
+{
+    public interface IRedisHelper
+    {
+        T Get<T>(string key);
+    }
+}
