@@ -31,6 +31,7 @@ public class SqliteFactory : IDBFactory
         this.name = name;
     }
 
+    // Always opened: [cloud] can only be attached to an open connection.
     public IDbConnection Create(bool isOpen)
     {
         var connection = new SqliteConnection("Data Source=" + name + ".db;Pooling=False");
@@ -168,6 +169,7 @@ public class JobTests : IClassFixture<ProgramFixture>
         Assert.Equal("var shared = 1;", File.ReadAllText("CloudFunctions/Global.js"));
         Assert.Equal("var shared = 1;", File.ReadAllText("CloudFunctions/Global_module.js"));
 
+        // An unsafe name, so that a package check run after this test marks it without reaching the shell.
         fixture.Insert(4, "./pkgs/x;", "gamma");
         var factory = new ConnectionFactory { HostName = "127.0.0.1", UserName = "guest", Password = "guest" };
         using (var connection = factory.CreateConnection())
