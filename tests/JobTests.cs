@@ -144,6 +144,8 @@ public class JobTests : IClassFixture<ProgramFixture>
         fixture.Insert(1, "./pkgs/alpha", "alpha");
         fixture.Insert(2, "./pkgs/x;touch pwned", "unsafe");
         fixture.Insert(3, "./pkgs/beta", "beta");
+        // Already queued by an earlier failed install: a new failure still marks it and queues its command.
+        NodePackageHelper.ReInstallNodeCommandList[3] = "npm i ./pkgs/old-beta";
         ProviderOfServices.GetService<NodePackageHelper>().CheckNotInstallPackage();
         ProgramFixture.WaitFor(() => fixture.State(1) != 0 && fixture.State(3) != 0);
         Assert.Equal(1, fixture.State(1));
@@ -179,10 +181,15 @@ public class JobTests : IClassFixture<ProgramFixture>
             publish("scriptbudiler", "./CloudFunctions/hello", "return args[0] + 1;");
             publish("scriptbudiler", "./CloudFunctions/AppSetting", "module.exports = { name: 'app' };");
             publish("installpackage", "4", "echo installed > installed.txt");
-            ProgramFixture.WaitFor(() => File.Exists("CloudFunctions/hello_module.js") && File.Exists("CloudFunctions/AppSetting_module.js") && fixture.State(4) == 1);
+            // A failed install whose id is already queued for retry is still marked failed and queued again.
+            fixture.Insert(5, "./pkgs/x;", "delta");
+            NodePackageHelper.ReInstallNodeCommandList[5] = "echo old error";
+            publish("installpackage", "5", "echo error");
+            ProgramFixture.WaitFor(() => File.Exists("CloudFunctions/hello_module.js") && File.Exists("CloudFunctions/AppSetting_module.js") && fixture.State(4) == 1 && fixture.State(5) == -1);
             Assert.Equal("return args[0] + 1;", File.ReadAllText("CloudFunctions/hello.js"));
             Assert.Equal("module.exports = { name: 'app' };", File.ReadAllText("CloudFunctions/AppSetting_module.js"));
             Assert.True(File.Exists("installed.txt"));
+            Assert.Equal("echo error", NodePackageHelper.ReInstallNodeCommandList[5]);
 
             // The formatted module runs the source with args in scope and reports through the callback.
             var node = Process.Start(new ProcessStartInfo("node", "-e \"require('./CloudFunctions/hello_module.js')((e, r) => console.log(r), 41)\"") { RedirectStandardOutput = true });
