@@ -29,6 +29,7 @@ namespace SocketService
     class Program
     {
         static ISiloHost siloHost;
+        static Task running;
         static bool isUnSiloHosting;
         /// <summary>
         /// Set only by the console loop once "stop" is entered. It also controls whether UnSiloHost
@@ -148,8 +149,8 @@ namespace SocketService
                 }
             }
             // Run is not awaited. The handlers and the console loop below begin while the silo may
-            // still be starting, so siloHost can still be null at that point.
-            Run(args);
+            // still be starting, so a stop first waits for Run to finish.
+            running = Run(args);
             //监听退出命令
             Console.CancelKeyPress += UnSiloHost;
             //监听程序退出
@@ -246,6 +247,7 @@ namespace SocketService
             // for completion, so a stop that takes longer may be cut short when the process exits.
             Task.Run(() =>
             {
+                running.Wait();
                 if (siloHost != null && !isUnSiloHosting)
                 {
                     isUnSiloHosting = true;
