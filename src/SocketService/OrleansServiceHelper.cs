@@ -70,9 +70,8 @@ namespace SocketService
             }
             // Each name listed under AdoNetGrainStorage becomes a separately named storage
             // provider, and every one of them shares the MSSQL connection.
-            var Storges = 
-                AppSetting.GetArray("AdoNetGrainStorage");
-            foreach (var item in Storges)
+            var storages = AppSetting.GetArray("AdoNetGrainStorage");
+            foreach (var item in storages)
             {
                 hostbuilder.AddAdoNetGrainStorage(item, options =>
                 {
@@ -80,7 +79,7 @@ namespace SocketService
                     options.Invariant = Invariant;
                     options.UseJsonFormat = true;
                 });
-            };
+            }
             // The reminder service always uses MSSQL, even when clustering is on ZooKeeper, so the
             // MSSQL connection string is required in every setup.
             hostbuilder.UseAdoNetReminderService(options =>
@@ -89,12 +88,12 @@ namespace SocketService
                 options.Invariant = Invariant;
             });
             // IDIRegister registrations must run before storage providers, because
-            // INIStorgeProviders resolves its constructor arguments from the services added here.
+            // InitStorageProviders resolves its constructor arguments from the services added here.
             hostbuilder.ConfigureServices(services=> {
-                INIIServices(services);
+                InitServices(services);
             });
             hostbuilder.ConfigureServices((IServiceCollection services) => {
-                INIStorgeProviders(services);
+                InitStorageProviders(services);
             });
             if (AppSetting.GetValueOfBool("IsUseDashboard"))
             {
@@ -129,7 +128,7 @@ namespace SocketService
         /// Finds every IGrainStorageProvider type in the loaded assemblies and registers it as a
         /// named IGrainStorage under that provider's ProviderName.
         /// </summary>
-        private void INIStorgeProviders(IServiceCollection services)
+        private void InitStorageProviders(IServiceCollection services)
         {
             var itypes = AppDomain.CurrentDomain.GetAssemblies()
                .SelectMany(a => a.GetExportedTypes().Where(t => t.GetInterfaces().Contains(typeof(IGrainStorageProvider))))
@@ -141,26 +140,25 @@ namespace SocketService
             {
                 try
                 {
-                    object[] parametes;
-                    Type[] conparameters = new Type[] { };
-                    parametes = new object[] { };
+                    object[] parameters = new object[] { };
+                    Type[] parameterTypes = new Type[] { };
                     // Single() throws if a type has more than one public constructor or none, and
                     // that aborts the whole silo build.
-                    var consdParameters = item.GetConstructors().Single().GetParameters();
-                    if (consdParameters.Count() > 0)
+                    var constructorParameters = item.GetConstructors().Single().GetParameters();
+                    if (constructorParameters.Length > 0)
                     {
-                        conparameters = consdParameters.Select(a => a.ParameterType).ToArray();
-                        parametes = new object[conparameters.Length];
-                        for (int i = 0; i < conparameters.Count(); i++)
+                        parameterTypes = constructorParameters.Select(a => a.ParameterType).ToArray();
+                        parameters = new object[parameterTypes.Length];
+                        for (int i = 0; i < parameterTypes.Length; i++)
                         {
-                            parametes[i] = provider.GetService(conparameters[i]);
+                            parameters[i] = provider.GetService(parameterTypes[i]);
                         }
                     }
                     // An instance is created here only to read ProviderName. The registered
                     // factory creates a fresh instance each time using the same pre-resolved
                     // arguments.
-                    IGrainStorageProvider storageProvider = (IGrainStorageProvider)Activator.CreateInstance(item, parametes);
-                    services.AddSingletonNamedService<Orleans.Storage.IGrainStorage>(storageProvider.ProviderName, (s, n) => (Orleans.Storage.IGrainStorage)ActivatorUtilities.CreateInstance(s, item, parametes));
+                    IGrainStorageProvider storageProvider = (IGrainStorageProvider)Activator.CreateInstance(item, parameters);
+                    services.AddSingletonNamedService<Orleans.Storage.IGrainStorage>(storageProvider.ProviderName, (s, n) => (Orleans.Storage.IGrainStorage)ActivatorUtilities.CreateInstance(s, item, parameters));
                 }
                 catch (Exception ex)
                 {
@@ -173,7 +171,7 @@ namespace SocketService
         /// Each IDIRegister needs a public parameterless constructor. The order of registration
         /// follows assembly and type load order.
         /// </summary>
-        private void INIIServices(IServiceCollection services)
+        private void InitServices(IServiceCollection services)
         {
             var itypes = AppDomain.CurrentDomain.GetAssemblies()
                 .SelectMany(a => a.GetExportedTypes().Where(t => t.GetInterfaces().Contains(typeof(IDIRegister))))

@@ -14,7 +14,7 @@ using Core.DataAccess.Model;
 namespace Silo.SocketService
 {
     /// <summary>
-    /// Found by reflection in OrleansServiceHelper.INIIServices and run once, while the silo's
+    /// Found by reflection in OrleansServiceHelper.InitServices and run once, while the silo's
     /// services are being built.
     /// </summary>
     public class DIRegister : IDIRegister
