@@ -53,18 +53,18 @@ namespace SocketService
                     case string sql when sql.StartsWith("-sql:"):
                         {
                             var cm = sql.Replace("-sql:", "").Split('@');
-                            string path = cm[0];
+                            string server = cm[0];
                             string account = cm[1].Split(',')[0];
                             string pwd = cm[1].Split(',')[1];
-                            AppSetting.SetValue("ConnectionStrings:MSSQL", string.Format("Data Source={0};database=Project.Orleans;uid={1};pwd={2};MultipleActiveResultSets=true;", path, account, pwd));
+                            AppSetting.SetValue("ConnectionStrings:MSSQL", string.Format("Data Source={0};database=Project.Orleans;uid={1};pwd={2};MultipleActiveResultSets=true;", server, account, pwd));
                             // If the database does not exist, it is created before the connection
                             // string is used by clustering, storage and reminders.
-                            var checkdb = new CheckDataBase(path, account, pwd);
+                            var checkdb = new CheckDataBase(server, account, pwd);
                             if (!checkdb.CheckDatabaseExists())
                             {
-                                checkdb.CreateDatabaseStructer();
+                                checkdb.CreateDatabaseStructure();
                             }
-                            Console.WriteLine("ConnectionStrings:MSSQL - " + string.Format("Data Source={0};database=Project.Orleans;uid={1};pwd={2};MultipleActiveResultSets=true;", path, account, "******"));
+                            Console.WriteLine("ConnectionStrings:MSSQL - " + string.Format("Data Source={0};database=Project.Orleans;uid={1};pwd={2};MultipleActiveResultSets=true;", server, account, "******"));
                         }
                         break;
                     // Format is -rabbit:host,port@user,password. Every part is required.
@@ -93,9 +93,9 @@ namespace SocketService
                         }
                         break;
                     // Any value other than "true" (case-insensitive) sets IsDebug to False.
-                    case string debub when debub.StartsWith("-debug:"):
+                    case string debug when debug.StartsWith("-debug:"):
                         {
-                            var cm = debub.Replace("-debug:", "").ToLower() == "true";
+                            var cm = debug.Replace("-debug:", "").ToLower() == "true";
                             AppSetting.SetValue("Function:IsDebug", cm ? "True" : "False");
                             Console.WriteLine("Function:IsDebug - " + AppSetting.GetValue("Function:IsDebug"));
                         }
@@ -120,11 +120,11 @@ namespace SocketService
                         {
                             var cm = serviceId.Replace("-serviceId:", "").Split('@');
                             string sid = cm[0];
-                            string gId = cm[1].Split(',')[0];
-                            string sId = cm[1].Split(',')[1];
+                            string gatewayPort = cm[1].Split(',')[0];
+                            string siloPort = cm[1].Split(',')[1];
                             AppSetting.SetValue("Orleans:ServiceId", sid);
-                            AppSetting.SetValue("Orleans:SiloPort", sId);
-                            AppSetting.SetValue("Orleans:GatewayPort", gId);
+                            AppSetting.SetValue("Orleans:SiloPort", siloPort);
+                            AppSetting.SetValue("Orleans:GatewayPort", gatewayPort);
                             Console.WriteLine("Orleans:ServiceId - " + AppSetting.GetValue("Orleans:ServiceId"));
                             Console.WriteLine("Orleans:SiloPort - " + AppSetting.GetValue("Orleans:SiloPort"));
                             Console.WriteLine("Orleans:GatewayPort - " + AppSetting.GetValue("Orleans:GatewayPort"));
@@ -186,7 +186,7 @@ namespace SocketService
             var services = ProviderOfServices.GetServiceCollection();
             //对象注入
             services.AddSingleton<IDBFactory,SQLServer>();
-            services.AddSingleton<INodeInstallPackage, Local.Implement.NodeInstallPackage>(); 
+            services.AddSingleton<INodeInstallPackage, NodeInstallPackage>(); 
             //消息推送                                                                        
             RabbitAppSetting.LoadSelection(services, "RabbitMQ");
             services.AddSingleton<IProducter, RabbitProducter>(); 

@@ -36,7 +36,7 @@ namespace Silo.CloudService
             }
         }
 
-        public void CreateDatabaseStructer()
+        public void CreateDatabaseStructure()
         {
             using (var conn = Connect("master"))
             {
