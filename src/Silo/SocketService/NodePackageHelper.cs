@@ -32,7 +32,7 @@ namespace Silo.SocketService
             {
                 var consumer = ProviderOfServices.GetService<RegConsumer>();
                 consumer.ExecuteInstallPackage();
-                consumer.ExecuteScriptBudiler();
+                consumer.ExecuteScriptBuilder();
                 consumer.ExecuteScriptDelete();
                 Console.WriteLine("iTool> Consumer start success.");
             }
@@ -54,7 +54,7 @@ namespace Silo.SocketService
             var ipage = installPackage.GetNodePackageList(new Pagination() { page = 1, rows = 9999, sidx = "id", sord = "desc" });
             if (ipage.Data.records > 0)
             {
-                var packages = (ipage.Data.Data as List<NodePackage>);
+                var packages = ipage.Data.Data as List<NodePackage>;
                 foreach (var item in packages)
                 {
                     // Matched by directory name against drName, including when drName is an alias
@@ -72,11 +72,11 @@ namespace Silo.SocketService
                         string command = string.Empty;
                         if (!string.IsNullOrWhiteSpace(item.version))
                         {
-                            command = ("npm i " + item.drName + "@npm:" + item.packageName + "@" + item.version);
+                            command = "npm i " + item.drName + "@npm:" + item.packageName + "@" + item.version;
                         }
                         else
                         {
-                            command = ("npm i " + item.packageName);
+                            command = "npm i " + item.packageName;
                         }
                         // Success is judged only by the absence of the word "error"
                         // (case-insensitive) in the output, not by the exit code.

@@ -54,7 +54,7 @@ namespace Silo.SocketService
             });
         }
 
-        public void ExecuteScriptBudiler()
+        public void ExecuteScriptBuilder()
         {
             this.iConsumer.ConsumeAsync("scriptbudiler", AppSetting.GetValue("Orleans:ServiceId"), ScriptBuilder);
         }
